@@ -55,7 +55,7 @@ namespace cyteRa.Tests
             ImportScan bare = ProfileImport.Scan(Path.Combine(old, "bgData"));
             Assert.Equal(2011111111, bare.OwnerPlayerId);
             Assert.Equal(2, bare.Candidates.Count);
-            Assert.Contains("No bgT5 player data", Assert.Throws<ProfileImportException>(() => ProfileImport.Scan(temp.File("empty/readme.txt", ""))).Message);
+            Assert.Contains("No bgT5 player data", Assert.Throws<ProfileImportException>(() => ProfileImport.Scan(Path.GetDirectoryName(temp.File("empty/readme.txt", "")))).Message);
             Assert.Contains("doesn't exist", Assert.Throws<ProfileImportException>(() => ProfileImport.Scan(Path.Combine(temp.Path, "nowhere"))).Message);
         }
 
