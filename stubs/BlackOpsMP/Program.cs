@@ -4,6 +4,7 @@
 // would have run with.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 static class Program
@@ -11,7 +12,7 @@ static class Program
     static void Main(string[] args)
     {
         string gameDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        var log = new StringBuilder("BlackOpsMP stand-in started with: " + string.Join(" ", args) + Environment.NewLine);
+        var log = new StringBuilder("BlackOpsMP stand-in started with: " + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + Environment.NewLine);
         for (int i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "+exec")
