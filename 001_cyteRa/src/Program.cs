@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -71,7 +72,7 @@ internal static class Program
                     }
                     break;
                 case "server":
-                    RunServer(settings, settingsStore, gameDirectory);
+                    RunServer(settings, gameDirectory);
                     break;
                 case "check-id":
                     PlayerCheckResult check = PlayerCheck.CheckAsync(settings.Host, ServicePort, profile.PlayerId, PlayerCheck.DefaultTimeout).GetAwaiter().GetResult();
@@ -136,7 +137,7 @@ internal static class Program
         settings.LastUpdateCheck = UpdateCheck.FormatTime(DateTime.UtcNow);
     }
 
-    private static void RunServer(LauncherSettings settings, LauncherSettingsStore settingsStore, string gameDirectory)
+    private static void RunServer(LauncherSettings settings, string gameDirectory)
     {
         string lanService = Path.Combine(gameDirectory, LanServiceProgram);
         using var dialog = new DedicatedServerDialog(settings.DedicatedServer, gameDirectory, File.Exists(lanService), string.IsNullOrEmpty(settings.Host));
@@ -144,16 +145,23 @@ internal static class Program
         {
             return;
         }
-        settingsStore.Save(settings);
-        if (dialog.StartHostmode)
+        try
         {
-            Process.Start(new ProcessStartInfo(lanService) { UseShellExecute = false, WorkingDirectory = gameDirectory });
-        }
+            if (dialog.StartHostmode)
+            {
+                Process.Start(new ProcessStartInfo(lanService) { UseShellExecute = false, WorkingDirectory = gameDirectory });
+            }
 
-        AddressCandidate adapter = LocalNetwork.Choose(LocalNetwork.ListAdapters(), settings.AdapterAddress);
-        string arguments = ServerArguments(settings.DedicatedServer, adapter?.Address.ToString(), gameDirectory);
-        Console.WriteLine("Starting BlackOpsMP.exe " + arguments);
-        Process.Start(new ProcessStartInfo(Path.Combine(gameDirectory, "BlackOpsMP.exe"), arguments) { UseShellExecute = false, WorkingDirectory = gameDirectory });
+            AddressCandidate adapter = LocalNetwork.Choose(LocalNetwork.ListAdapters(), settings.AdapterAddress);
+            string arguments = ServerArguments(settings.DedicatedServer, adapter?.Address.ToString(), gameDirectory);
+            Console.WriteLine("Starting BlackOpsMP.exe " + arguments);
+            Process.Start(new ProcessStartInfo(Path.Combine(gameDirectory, "BlackOpsMP.exe"), arguments) { UseShellExecute = false, WorkingDirectory = gameDirectory });
+        }
+        catch (Win32Exception e)
+        {
+            // The settings are still saved when the server can't be started.
+            Console.Error.WriteLine("Can't start the server: " + e.Message);
+        }
     }
 
     /// <summary>
