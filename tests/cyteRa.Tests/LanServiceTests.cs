@@ -68,7 +68,7 @@ namespace cyteRa.Tests
             Assert.Null(report.Error);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

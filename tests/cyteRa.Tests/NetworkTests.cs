@@ -15,7 +15,7 @@ namespace cyteRa.Tests
         public async Task UpdateCheckReadsTheFeedAndGivesNullForMalformedOrFailedOnes()
         {
             var listener = new HttpListener();
-            int port = new Random().Next(20000, 40000);
+            int port = LanServiceTests.FreePort();
             string url = $"http://127.0.0.1:{port}/";
             listener.Prefixes.Add(url);
             listener.Start();
