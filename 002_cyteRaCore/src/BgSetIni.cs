@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace cyteRa.Core
 {
@@ -21,15 +22,31 @@ namespace cyteRa.Core
         public string Nickname => Read("Nickname");
         public string GameId => Read("GameID");
 
+        /// <summary>Latin-1 maps each byte to one character, so lines in any ANSI code page come back unchanged.</summary>
+        private static readonly Encoding EveryByte = Encoding.GetEncoding(28591);
+
         /// <summary>
-        /// Sets one key and keeps every other line; a missing key is appended. On failure the
+        /// Sets one key and keeps every other line, in the file's own encoding; a missing key is appended. On failure the
         /// Windows error code is the low word of the exception's HResult, 5 for access denied.
         /// </summary>
         public bool TryWrite(string key, string value, out int win32Error)
         {
             try
             {
-                List<string> lines = File.Exists(Path) ? File.ReadAllLines(Path).ToList() : new List<string>();
+                var lines = new List<string>();
+                Encoding encoding = EveryByte;
+                if (File.Exists(Path))
+                {
+                    // A byte order mark, if any, tells the encoding; else the bytes are kept as they are.
+                    using (var reader = new StreamReader(Path, EveryByte, true))
+                    {
+                        for (string line; (line = reader.ReadLine()) != null;)
+                        {
+                            lines.Add(line);
+                        }
+                        encoding = reader.CurrentEncoding;
+                    }
+                }
                 int index = lines.FindIndex(line => KeyOf(line) == key.ToLowerInvariant());
                 if (index < 0)
                 {
@@ -39,7 +56,7 @@ namespace cyteRa.Core
                 {
                     lines[index] = key + "=" + value;
                 }
-                File.WriteAllText(Path, string.Join("\r\n", lines) + "\r\n");
+                File.WriteAllText(Path, string.Join("\r\n", lines) + "\r\n", encoding);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {

@@ -23,16 +23,17 @@ namespace cyteRa.Core
             }
 
             string bots = settings.BotsPerTeam.ToString(CultureInfo.InvariantCulture);
+            // Values go out in double quotes, which the game can't escape, so a typed quote is left out.
             return new Dictionary<string, string>
             {
-                ["sv_hostname"] = settings.Hostname ?? "",
+                ["sv_hostname"] = (settings.Hostname ?? "").Replace("\"", ""),
                 ["g_gametype"] = settings.Mode,
                 ["scr_hardcore"] = settings.Hardcore ? "1" : "0",
                 ["sv_maxclients"] = settings.MaxPlayers.ToString(CultureInfo.InvariantCulture),
                 ["bot_friends"] = bots,
                 ["bot_enemies"] = bots,
                 ["bot_difficulty"] = settings.BotDifficulty,
-                ["g_password"] = settings.Password ?? "",
+                ["g_password"] = (settings.Password ?? "").Replace("\"", ""),
                 ["sv_maprotation"] = "gametype " + settings.Mode + string.Concat(maps.Select(m => " map " + m)),
             };
         }

@@ -18,8 +18,8 @@ namespace cyteRa.Tests
         {
             var settings = new DedicatedServerSettings
             {
-                Hostname = "LAN Party", Mode = "dom", Hardcore = true, Maps = new List<string> { "mp_villa", "mp_array" },
-                MaxPlayers = 16, BotsPerTeam = 3, BotDifficulty = "hard", Password = "pw",
+                Hostname = "LAN \"Party\"", Mode = "dom", Hardcore = true, Maps = new List<string> { "mp_villa", "mp_array" },
+                MaxPlayers = 16, BotsPerTeam = 3, BotDifficulty = "hard", Password = "p\"w",
             };
 
             string config = DedicatedServerConfig.ToConfigFile(DedicatedServerConfig.Build(settings, Installed));

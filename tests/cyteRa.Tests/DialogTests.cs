@@ -77,7 +77,12 @@ namespace cyteRa.Tests
             Assert.Single(All(dialog).OfType<Label>(), l => l.Text.StartsWith("The folder ") && l.Text.EndsWith(" doesn't exist."));
             Assert.True(All(dialog).OfType<InputBox>().First().Error);
 
-            dialog.ShowScan(old);
+            // Enter on the focused Find players: the form clicks it on key down, the button gets the key up.
+            NeonButton find = Find<NeonButton>(dialog, "Find players");
+            All(dialog).OfType<InputBox>().First().Text = old;
+            Click(find);
+            typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(find, new object[] { new KeyEventArgs(Keys.Enter) });
+            Assert.Equal(DialogResult.None, dialog.DialogResult);
             Assert.NotNull(Find<Label>(dialog, $"2 players found in {Path.Combine(old, "bgData")}. Pick yours."));
             InputBox nickname = All(dialog).OfType<InputBox>().Last();
             Assert.Equal("OldTimer", nickname.Text);

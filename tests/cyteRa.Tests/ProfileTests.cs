@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using cyteRa.Core;
 using Xunit;
 
@@ -10,7 +11,10 @@ namespace cyteRa.Tests
         public void StartupTakesOverBgSetIniOnceAndLegacyBridgeWritesItBack()
         {
             using var temp = new TempFolder();
-            var ini = new BgSetIni(temp.File("game/bgset.ini", "Language=english\r\nGameID= 2012345678 \r\nNickname=Alpha Dog\r\n"));
+            // An ANSI file, as the game writes it: the other lines keep their bytes.
+            Encoding ansi = Encoding.GetEncoding(28591);
+            var ini = new BgSetIni(temp.File("game/bgset.ini", ""));
+            File.WriteAllText(ini.Path, "Language=fran\u00e7ais\r\nGameID= 2012345678 \r\nNickname=Alpha Dog\r\n", ansi);
             var store = new ProfileStore(Path.Combine(temp.Path, "bgT5"));
 
             PlayerProfile first = ProfileStartup.LoadOrCreate(store, ini, out ProfileOrigin origin);
@@ -24,7 +28,7 @@ namespace cyteRa.Tests
             again.Nickname = "Bravo";
             Assert.True(LegacyBridge.TryWrite(ini, "10.0.0.5", again, out string failedKey, out int error));
             Assert.Equal(("10.0.0.5", "Bravo", "2012345678", null, 0), (ini.Host, ini.Nickname, ini.GameId, failedKey, error));
-            Assert.StartsWith("Language=english\r\n", File.ReadAllText(ini.Path));
+            Assert.StartsWith("Language=fran\u00e7ais\r\n", File.ReadAllText(ini.Path, ansi));
         }
 
         [Fact]

@@ -66,10 +66,11 @@ internal sealed class NeonButton : ThemedControl, IButtonControl
         base.OnClick(e);
     }
 
+    /// <summary>Space clicks the focused button; Enter is the form's, which clicks its default button on key down.</summary>
     protected override void OnKeyUp(KeyEventArgs e)
     {
         base.OnKeyUp(e);
-        if (e.KeyCode is Keys.Space or Keys.Enter)
+        if (e.KeyCode is Keys.Space)
         {
             PerformClick();
         }
