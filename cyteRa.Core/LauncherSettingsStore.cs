@@ -32,8 +32,7 @@ namespace cyteRa.Core
                     LauncherSettings parsed = JsonFile.Read<LauncherSettings>(Path);
                     // Only schema version 1 is read. A null result or any other version falls
                     // through to the defaults below, the same as a missing file.
-                    if (parsed != null && parsed.SchemaVersion >= 1
-                        && parsed.SchemaVersion <= 1)
+                    if (parsed != null && parsed.SchemaVersion == 1)
                     {
                         return parsed;
                     }

@@ -11,8 +11,7 @@ namespace cyteRa.Core
         public const int CurrentSchemaVersion = 1;
 
         /// <summary>
-        /// These are the values for Source. The import path passes the literal "import", which must
-        /// stay equal to SourceImport.
+        /// These are the values for Source.
         /// </summary>
         public const string SourceGenerated = "generated";
         public const string SourceBgSetIni = "bgset.ini";

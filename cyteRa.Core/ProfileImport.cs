@@ -265,7 +265,7 @@ namespace cyteRa.Core
                     report.Files.Add(CopyVerified(file, staging, PublicFolder));
                 }
 
-                PlayerProfile profile = ProfileStore.NewProfile(playerId, nickname, "import");
+                PlayerProfile profile = ProfileStore.NewProfile(playerId, nickname, PlayerProfile.SourceImport);
                 JsonFile.Write(Path.Combine(staging, "profile.json"), profile);
 
                 // The old profile is touched only after every file has been copied and verified,

@@ -87,9 +87,9 @@ namespace cyteRa.Core
 
             // Only schema 1 loads. Zero or less counts as damaged, and above 1 as written by a
             // newer version.
-            if (profile == null || profile.SchemaVersion < 1)
+            if (profile == null || profile.SchemaVersion < PlayerProfile.CurrentSchemaVersion)
                 throw new ProfileStoreException("The profile " + path + " is invalid.", null);
-            if (profile.SchemaVersion > 1)
+            if (profile.SchemaVersion > PlayerProfile.CurrentSchemaVersion)
                 throw new ProfileStoreException("The profile " + path + " was written by a newer bgT5 version.", null);
             // The folder name and the stored ID must agree, so a file copied into another player's
             // folder is rejected rather than loaded under the wrong ID.
@@ -166,7 +166,7 @@ namespace cyteRa.Core
                 do { id = PlayerId.Generate(rng ?? ownedRng); } while (taken.Contains(id));
             }
 
-            var profile = NewProfile(id, nickname, "generated");
+            var profile = NewProfile(id, nickname, PlayerProfile.SourceGenerated);
             // An empty legacy ID is stored as null, the same as none.
             profile.LegacyGameId = string.IsNullOrEmpty(legacyGameId) ? null : legacyGameId;
             Save(profile);
@@ -181,7 +181,7 @@ namespace cyteRa.Core
             var profile = Load(playerId);
             if (profile == null)
             {
-                profile = NewProfile(playerId, nickname, "manual");
+                profile = NewProfile(playerId, nickname, PlayerProfile.SourceManual);
                 Save(profile);
             }
             // This runs after Save, so current-profile never names an ID whose file this call

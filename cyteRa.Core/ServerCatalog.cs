@@ -73,13 +73,13 @@ namespace cyteRa.Core
         /// </summary>
         public static readonly IReadOnlyList<MapInfo> Maps = new[]
         {
-            new MapInfo("mp_array", "Array", "Black Ops"), new MapInfo("mp_cracked", "Cracked", "Black Ops"),
-            new MapInfo("mp_crisis", "Crisis", "Black Ops"), new MapInfo("mp_firingrange", "Firing Range", "Black Ops"),
-            new MapInfo("mp_duga", "Grid", "Black Ops"), new MapInfo("mp_hanoi", "Hanoi", "Black Ops"),
-            new MapInfo("mp_cairo", "Havana", "Black Ops"), new MapInfo("mp_havoc", "Jungle", "Black Ops"),
-            new MapInfo("mp_cosmodrome", "Launch", "Black Ops"), new MapInfo("mp_nuked", "Nuketown", "Black Ops"),
-            new MapInfo("mp_radiation", "Radiation", "Black Ops"), new MapInfo("mp_mountain", "Summit", "Black Ops"),
-            new MapInfo("mp_villa", "Villa", "Black Ops"), new MapInfo("mp_russianbase", "WMD", "Black Ops"),
+            new MapInfo("mp_array", "Array", BasePack), new MapInfo("mp_cracked", "Cracked", BasePack),
+            new MapInfo("mp_crisis", "Crisis", BasePack), new MapInfo("mp_firingrange", "Firing Range", BasePack),
+            new MapInfo("mp_duga", "Grid", BasePack), new MapInfo("mp_hanoi", "Hanoi", BasePack),
+            new MapInfo("mp_cairo", "Havana", BasePack), new MapInfo("mp_havoc", "Jungle", BasePack),
+            new MapInfo("mp_cosmodrome", "Launch", BasePack), new MapInfo("mp_nuked", "Nuketown", BasePack),
+            new MapInfo("mp_radiation", "Radiation", BasePack), new MapInfo("mp_mountain", "Summit", BasePack),
+            new MapInfo("mp_villa", "Villa", BasePack), new MapInfo("mp_russianbase", "WMD", BasePack),
             new MapInfo("mp_berlinwall2", "Berlin Wall", "First Strike"), new MapInfo("mp_discovery", "Discovery", "First Strike"),
             new MapInfo("mp_kowloon", "Kowloon", "First Strike"), new MapInfo("mp_stadium", "Stadium", "First Strike"),
             new MapInfo("mp_gridlock", "Convoy", "Escalation"), new MapInfo("mp_hotel", "Hotel", "Escalation"),
