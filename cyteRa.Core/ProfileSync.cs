@@ -149,10 +149,9 @@ namespace cyteRa.Core
                     foreach (string file in Directory.GetFiles(directory))
                     {
                         string relative = scope + "/" + Path.GetFileName(file);
-                        string ignoredScope, ignoredFileName;
                         // Files over 512 KiB (524288 bytes), and names TryParseSyncPath rejects,
                         // are never pushed.
-                        if (!PlayerFiles.TryParseSyncPath(relative, id, out ignoredScope, out ignoredFileName) || new FileInfo(file).Length > 512 * 1024) continue;
+                        if (!PlayerFiles.TryParseSyncPath(relative, id, out _, out _) || new FileInfo(file).Length > 512 * 1024) continue;
                         yield return relative;
                     }
                 }

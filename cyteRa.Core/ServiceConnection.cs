@@ -56,10 +56,9 @@ namespace cyteRa.Core
         public string[] Request(string line, byte[] body, out byte[] replyBody)
         {
             ServiceProtocol.WriteFrame(stream, line, body);
-            string reply;
             // EndOfStreamException derives from IOException, so IsConnectionError covers a closed
             // connection.
-            if (!ServiceProtocol.TryReadFrame(stream, out reply, out replyBody)) throw new EndOfStreamException("The host closed the connection");
+            if (!ServiceProtocol.TryReadFrame(stream, out string reply, out replyBody)) throw new EndOfStreamException("The host closed the connection");
             return reply.Split('\t');
         }
 
@@ -70,8 +69,7 @@ namespace cyteRa.Core
 
         bool Hello()
         {
-            byte[] ignored;
-            var reply = Request("HELLO", null, out ignored);
+            var reply = Request("HELLO", null, out _);
             if (reply[0] != "OK") return false;
             // Features come comma-separated in the third field. A shorter OK reply means only
             // "check-id", so such hosts never report sync.

@@ -84,7 +84,7 @@ namespace cyteRa
                     Bounds = new Rectangle(Inset + (mode % 3) * (chipWidth + gap), 170 + (mode / 3) * 38, chipWidth, 32),
                     Checked = info.Code == settings.Mode,
                 };
-                chip.Click += delegate { SelectMode((GameModeInfo)((ChipButton)chip).Value); };
+                chip.Click += delegate { SelectMode((GameModeInfo)chip.Value); };
                 modeChips.Add(chip);
                 Controls.Add(chip);
                 generatedSettings.Add(chip);
@@ -128,7 +128,7 @@ namespace cyteRa
             // switch is on.
             Controls.Add(portBox);
 
-            Controls.Add(Caption("Bot difficulty", Inset, RightColumn, 380));
+            Controls.Add(Caption("Bot difficulty", Inset, 430, 380));
             string[] difficulties = DedicatedServerSettings.BotDifficulties;
             const int difficultyGap = 8;
             const int difficultyWidth = 89;
@@ -184,8 +184,7 @@ namespace cyteRa
                 };
                 chip.Click += delegate
                 {
-                    ChipButton clicked = (ChipButton)chip;
-                    clicked.Checked = !clicked.Checked;
+                    chip.Checked = !chip.Checked;
                     UpdateState();
                 };
                 mapTips.SetToolTip(chip, map.Code + (map.IsDlc ? "  ·  " + map.Pack + " map pack: every player needs it" : ""));
@@ -296,7 +295,7 @@ namespace cyteRa
             // The match is on reference identity, which works because each chip's Value is the
             // very GameModeInfo instance taken from ServerCatalog.Modes.
             foreach (ChipButton chip in modeChips)
-                chip.Checked = chip.Value == (object)mode;
+                chip.Checked = chip.Value == mode;
             UpdateState();
         }
 
