@@ -6,7 +6,7 @@ using System.IO;
 namespace cyteRa.Core
 {
     /// <summary>
-    /// <c>%LOCALAPPDATA%\bgT5\profiles\{PlayerID}\profile.json</c> book.
+    /// <c>%LOCALAPPDATA%\bgT5\profiles\{PlayerID}\profile.json</c> store.
     /// <c>current-profile</c> stores the selected ID.
     /// </summary>
     public sealed class ProfileStore
@@ -130,7 +130,7 @@ namespace cyteRa.Core
             }
         }
 
-        /// <summary>All folders in book whose name is a valid PlayerID.</summary>
+        /// <summary>All folders in the store whose name is a valid PlayerID.</summary>
         public List<int> ListProfileIds()
         {
             var ids = new List<int>();
@@ -173,7 +173,7 @@ namespace cyteRa.Core
             return profile;
         }
 
-        /// <summary>Manual account switch without deleting a local profile. Unknown book entries are created with the given nickname.</summary>
+        /// <summary>Manual account switch without deleting a local profile. An ID without a stored profile gets a new one with the given nickname.</summary>
         public PlayerProfile SwitchTo(int playerId, string nickname)
         {
             // Load throws on a damaged profile, so only an absent profile is created here. The

@@ -31,8 +31,8 @@ namespace cyteRa.Core
         [DataContract]
         sealed class Feed
         {
- [DataMember(Name = "schema")] public int Schema { get; set; }
- [DataMember(Name = "latest")] public Release Latest { get; set; }
+            [DataMember(Name = "schema")] public int Schema { get; set; }
+            [DataMember(Name = "latest")] public Release Latest { get; set; }
         }
 
         [DataContract]
