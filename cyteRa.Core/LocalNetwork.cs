@@ -54,16 +54,16 @@ namespace cyteRa.Core
         /// </summary>
         public static List<AddressCandidate> ListAdapters()
         {
-            var ranked = EnumerateCandidates().Where(c => IsUsable(c.Address)).ToList();
-            AddressCandidate best = PickBest(ranked);
+            var usable = EnumerateCandidates().Where(c => IsUsable(c.Address)).ToList();
+            AddressCandidate best = PickBest(usable);
             if (best != null)
             {
                 // AddressCandidate doesn't override Equals, so Remove takes out this exact
                 // instance and the list keeps one entry per candidate.
-                ranked.Remove(best);
-                ranked.Insert(0, best);
+                usable.Remove(best);
+                usable.Insert(0, best);
             }
-            return ranked;
+            return usable;
         }
 
         /// <summary>

@@ -272,11 +272,11 @@ namespace cyteRa.Core
                 // so a failed copy leaves it in place.
                 if (exists)
                 {
-                    string trash = Path.Combine(store.Root, "backups");
-                    Directory.CreateDirectory(trash);
+                    string backups = Path.Combine(store.Root, "backups");
+                    Directory.CreateDirectory(backups);
                     // Named <PlayerID>-yyyyMMdd-HHmmss in UTC under Root\backups. It is set before
                     // the move so the catch blocks can restore it.
-                    report.ReplacedProfileBackup = Path.Combine(trash, playerId + "-"
+                    report.ReplacedProfileBackup = Path.Combine(backups, playerId + "-"
                         + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
                     Directory.Move(destination, report.ReplacedProfileBackup);
                 }
