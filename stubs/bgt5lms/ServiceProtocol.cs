@@ -1,6 +1,5 @@
 // Stand-in for the library of the host's LAN service (bgt5lms), which no registry serves:
 // written from what cyteRa.Core calls, not from the real library.
-using System;
 using System.IO;
 using System.Text;
 

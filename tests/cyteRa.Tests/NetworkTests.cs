@@ -1,8 +1,6 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using cyteRa.Core;
 using Xunit;
